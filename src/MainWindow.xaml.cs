@@ -601,15 +601,15 @@ namespace ZalteNo
       if ((int)wparam == 0x8004)
       {
         var header = (Usb.DevBroadcastHeader)Marshal.PtrToStructure(lparam, typeof(Usb.DevBroadcastHeader));
-        if (header.DeviceType == Usb.DBT_DEVTYP_DEVICEINTERFACE)
+        if (header.DeviceType == Usb.DbtDeviceType)
         {
           OnPrinterDisconnected();
         }
       }
-      else if ((int)wparam == Usb.DBT_DEVICEARRIVAL)
+      else if ((int)wparam == Usb.DbtDeviceArrival)
       {
         var header = (Usb.DevBroadcastHeader)Marshal.PtrToStructure(lparam, typeof(Usb.DevBroadcastHeader));
-        if (header.DeviceType == Usb.DBT_DEVTYP_DEVICEINTERFACE)
+        if (header.DeviceType == Usb.DbtDeviceType)
         {
           OnPrinterConnected();
         }

@@ -1,0 +1,11 @@
+using System;
+
+namespace ZalteNo
+{
+    /// <summary>
+    /// The printer gave no usable reply to a read.
+    /// </summary>
+    public class InvalidPrinterReadException : Exception
+    {
+    }
+}
