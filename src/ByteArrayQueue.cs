@@ -93,9 +93,9 @@ namespace ZalteNo
                 return;
             }
 
-            // Space available from index to the end of the destination; this is also the number of
-            // bytes consumed.
-            int arrayLength = array.Length - index;
+            // Space available from index to the end of the destination, at most the bytes queued;
+            // this is also the number of bytes consumed.
+            int arrayLength = Math.Min(array.Length - index, _count);
 
             if (arrayLength <= 0)
             {
@@ -103,8 +103,6 @@ namespace ZalteNo
             }
 
             int specialIndex = 0; //number of fully consumed byte arrays
-            // Assumes the queue holds at least arrayLength bytes; Dequeue clamps size to guarantee
-            // this. A direct call with a larger array drives _count negative.
             _count -= arrayLength;
 
             // The queue is not modified inside the loop; consumed arrays are counted and removed
@@ -234,9 +232,8 @@ namespace ZalteNo
         /// <returns>A new object that is a copy of this instance</returns>
         public object Clone()
         {
-            // Returns a Queue of byte arrays, not a ByteArrayQueue; the read offset and count are
-            // not carried over, so the first array's consumed bytes reappear.
-            Queue<byte[]> cloned = new Queue<byte[]>();
+            // The read offset and count are carried over, so the clone holds the same unread bytes.
+            ByteArrayQueue cloned = new ByteArrayQueue();
 
             foreach (byte[] item in _queue)
             {
@@ -244,6 +241,8 @@ namespace ZalteNo
                 cloned.Enqueue(item.Clone() as byte[]);
             }
 
+            cloned._pos = _pos;
+            cloned._count = _count;
             return cloned;
         }
 
@@ -310,12 +309,17 @@ namespace ZalteNo
             /// Advances the enumerator to the next element of the <see cref="ByteArrayQueue"/>.
             /// </summary>
             /// <returns>
-            /// true if the enumerator was advanced to the next byte array; otherwise false.
+            /// true if the enumerator was advanced to the next byte; otherwise false.
             /// </returns>
             public bool MoveNext()
             {
                 if (_pos < 0)
                 {
+                    if (!_enumerator.MoveNext())
+                    {
+                        return false;
+                    }
+
                     // The first call starts at the queue's read offset, skipping consumed bytes of
                     // the head array.
                     _pos = _queue._pos;//use start position for the first byte array
@@ -325,19 +329,21 @@ namespace ZalteNo
                     _pos++;
                 }
 
-                // Reads the inner enumerator's Current before its own MoveNext has been called.
-                if (_pos >= (_enumerator.Current as byte[]).Length)
+                // Past the end of an array, steps to the next one; empty arrays are skipped.
+                while (_pos >= (_enumerator.Current as byte[]).Length)
                 {
-                    if (_enumerator.MoveNext())
+                    if (!_enumerator.MoveNext())
                     {
-                        _pos = 0;
-                        // Returns true only when it steps to a new array; a step within the same
-                        // array returns false.
-                        return true;
+                        // After the last byte: Current throws again, and the inner enumerator stays
+                        // at its end, so later calls return false too.
+                        _pos = -1;
+                        return false;
                     }
+
+                    _pos = 0;
                 }
 
-                return false;
+                return true;
             }
 
             /// <summary>

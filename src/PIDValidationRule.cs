@@ -26,7 +26,7 @@ namespace ZalteNo
                 // Allows only ASCII 0-9 and A-Z.
                 if ((('0' > c) || (c > '9')) && (('A' > c) || (c > 'Z')))
                 {
-                    return new ValidationResult(false, Translator.gettext.GetString("There exists invalid characters inside PID value! We only accept 0~9 & A~9!"));
+                    return new ValidationResult(false, Translator.gettext.GetString("There exists invalid characters inside PID value! We only accept 0~9 & A~Z!"));
                 }
             }
 
