@@ -666,6 +666,12 @@ namespace ZalteNo
         MessageBox.Show(Translator.gettext.GetString("Empty port not allowed!"), Translator.gettext.GetString("Data Error"), MessageBoxButton.OK, MessageBoxImage.Error);
         return false;
       }
+      // The port goes out as two bytes, so it must be a number from 0 to 65535.
+      if (!UInt16.TryParse(portTextBox.Text, out var port))
+      {
+        MessageBox.Show(Translator.gettext.GetString("Invalid port!"), Translator.gettext.GetString("Data Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+        return false;
+      }
 
       // Stays 0 outside factory mode, where the protocol switch frame is sent in its place.
       UInt32 options = 0;
@@ -715,9 +721,6 @@ namespace ZalteNo
 
       {
         var host = Encoding.ASCII.GetBytes(hostTextBox.Text);
-        // int.Parse throws on a non-numeric port; only emptiness is checked above, so text like
-        // "abc" escapes as an exception after the progress bar has started.
-        var port = int.Parse(portTextBox.Text);
 
         cmds.Write(s_cmdSetHostAndPort, 0, s_cmdSetHostAndPort.Length);
         // Frame length counts the host bytes plus the two port bytes; the port goes little-endian
