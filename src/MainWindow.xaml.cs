@@ -494,7 +494,7 @@ namespace ZalteNo
     private Boolean IsPrinterHandleValid(IntPtr handle)
     {
       // Both zero and -1 (invalid handle) mean no device.
-      return handle != IntPtr.Zero && handle.ToInt32() != -1;
+      return handle != IntPtr.Zero && handle.ToInt32() != JsPrinterDll.InvalidHandle;
     }
 
     private void OnPrinterConnected()
@@ -597,11 +597,11 @@ namespace ZalteNo
 
     private IntPtr HwndHandler(IntPtr hwnd, int msg, IntPtr wparam, IntPtr lparam, ref Boolean handled)
     {
-      // 0x8004 is DBT_DEVICEREMOVECOMPLETE; only device-interface broadcasts count.
-      if ((int)wparam == 0x8004)
+      // Only device-interface broadcasts count.
+      if ((int)wparam == Usb.DbtDeviceRemoveComplete)
       {
         var header = (Usb.DevBroadcastHeader)Marshal.PtrToStructure(lparam, typeof(Usb.DevBroadcastHeader));
-        if (header.DeviceType == Usb.DbtDeviceType)
+        if (header.DeviceType == Usb.DbtDevTypDeviceInterface)
         {
           OnPrinterDisconnected();
         }
@@ -609,7 +609,7 @@ namespace ZalteNo
       else if ((int)wparam == Usb.DbtDeviceArrival)
       {
         var header = (Usb.DevBroadcastHeader)Marshal.PtrToStructure(lparam, typeof(Usb.DevBroadcastHeader));
-        if (header.DeviceType == Usb.DbtDeviceType)
+        if (header.DeviceType == Usb.DbtDevTypDeviceInterface)
         {
           OnPrinterConnected();
         }

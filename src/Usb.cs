@@ -7,7 +7,7 @@ namespace ZalteNo
     internal class Usb
     {
         //Defines
-        public const int DbtDeviceType = 5;
+        public const int DbtDevTypDeviceInterface = 5;
         /// <summary>
         /// Passed as wParam with WM_DEVICECHANGE when a device arrives.
         /// </summary>
@@ -16,7 +16,7 @@ namespace ZalteNo
         /// <summary>
         /// Device interface class GUID used as the notification filter.
         /// </summary>
-        public static Guid GUID =
+        public static Guid GuidDevInterfaceUsbDevice =
             new Guid(0xa5dcbf10, 0x6530, 0x11d2, 0x90, 0x1f, 0x00, 0xc0, 0x4f, 0xb9, 0x51, 0xed);
         //Structures
 
@@ -69,9 +69,9 @@ namespace ZalteNo
             DevBroadcastDeviceinterface devBroadcastDeviceInterface = new DevBroadcastDeviceinterface();
             int size = Marshal.SizeOf(devBroadcastDeviceInterface);
             devBroadcastDeviceInterface.Size = size;
-            devBroadcastDeviceInterface.DeviceType = DbtDeviceType;
+            devBroadcastDeviceInterface.DeviceType = DbtDevTypDeviceInterface;
             devBroadcastDeviceInterface.Reserved = 0;
-            devBroadcastDeviceInterface.ClassGuid = GUID;
+            devBroadcastDeviceInterface.ClassGuid = GuidDevInterfaceUsbDevice;
 
             IntPtr devBroadcastDeviceInterfaceBuffer = Marshal.AllocHGlobal(size);
             // The buffer is fresh, so releasing its old contents with true acts on uninitialised
