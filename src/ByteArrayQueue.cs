@@ -95,15 +95,15 @@ namespace ZalteNo
 
             // Space available from index to the end of the destination, at most the bytes queued;
             // this is also the number of bytes consumed.
-            int arrayLength = Math.Min(array.Length - index, _count);
+            int bytesToCopy = Math.Min(array.Length - index, _count);
 
-            if (arrayLength <= 0)
+            if (bytesToCopy <= 0)
             {
                 return;
             }
 
-            int specialIndex = 0; //number of fully consumed byte arrays
-            _count -= arrayLength;
+            int consumedArrays = 0;
+            _count -= bytesToCopy;
 
             // The queue is not modified inside the loop; consumed arrays are counted and removed
             // afterwards, since dequeuing during foreach would invalidate the enumerator.
@@ -114,7 +114,7 @@ namespace ZalteNo
                 // The rest of this array fits with room to spare, so take all of it and move on.
                 // Example: arrays of 3 and 5 bytes, _pos 1, 6 bytes wanted: copy 2, then 4 of the
                 // 5, leaving _pos 4.
-                if (arrayLength > length)//not enough space left in the dest. array
+                if (bytesToCopy > length)//not enough space left in the dest. array
                 {
                     //we need more space to contain the byte array
                     Buffer.BlockCopy(bytes, _pos, array, index, length);
@@ -127,19 +127,19 @@ namespace ZalteNo
                     }
 
                     index += length;
-                    arrayLength -= length;
-                    specialIndex++;
+                    bytesToCopy -= length;
+                    consumedArrays++;
                 }
                 else //enough capacity to accomodate the data in the dest. array
                 {
-                    Buffer.BlockCopy(bytes, _pos, array, index, arrayLength);
-                    _pos += arrayLength;
+                    Buffer.BlockCopy(bytes, _pos, array, index, bytesToCopy);
+                    _pos += bytesToCopy;
 
                     // An exact fit empties this array too, so it is removed and the offset resets
                     // rather than pointing past its end.
                     if (_pos >= bytes.Length)
                     {
-                        specialIndex++;
+                        consumedArrays++;
                         _pos = 0;
                     }
 
@@ -148,7 +148,7 @@ namespace ZalteNo
             }
 
             // Removes every array fully read in this call, in order from the head.
-            while (specialIndex-- > 0)
+            while (consumedArrays-- > 0)
             {
                 _queue.Dequeue();
             }

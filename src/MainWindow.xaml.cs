@@ -29,7 +29,7 @@ namespace ZalteNo
     private static readonly byte[] s_cmdSetLang = new byte[] { 0x1f, 0x1b, 0x1f, 0xfe };
     private static readonly byte[] s_cmdSync = new byte[] { 0x1f, 0x1b, 0x1f, 0x00, 0x00, 0x01, 0x55, 0x10 };
     private static readonly byte[] s_cmdFullCut = new byte[] { 0x1d, 0x56, 0x00 };
-    private static readonly byte[] s_cmdSwitchCouldProtocol = new byte[] { 0x1f, 0x1b, 0x1f, 0x00, 0x00, 0x01, 0x55, 0x1a, 0x01 };
+    private static readonly byte[] s_cmdSwitchCloudProtocol = new byte[] { 0x1f, 0x1b, 0x1f, 0x00, 0x00, 0x01, 0x55, 0x1a, 0x01 };
     private static readonly byte[] s_cmdDensityCompensation = new byte[] { 0x1f, 0x1b, 0x1f, 0x13, 0x15 };
     private static readonly byte[] s_cmdSetAudioSolution = new byte[] { 0x1f, 0x1b, 0x1f, 0x00, 0x00, 0x0a, 0x0c };
     private static readonly byte[] s_cmdSetVersion = new byte[] { 0x1f, 0x1b, 0x1f, 0x00, 0x00, 0x01, 0x55, 0x18 };
@@ -172,7 +172,7 @@ namespace ZalteNo
       {
         Title = Translator.gettext.GetString("Cloud Printer Configurator {0}", AssemblyVersion);
 
-        var _hiddenChilds = FindLeafChildren<UIElement>(cfgItemsGrid);
+        var _leafChilds = FindLeafChildren<UIElement>(cfgItemsGrid);
         var _visibleChilds = new List<UIElement>()
         {
           cloudTypeLabel,
@@ -188,7 +188,7 @@ namespace ZalteNo
           progressLabel,
           progressBar
         };
-        var _itemsToHide = _hiddenChilds.Except(_visibleChilds);
+        var _itemsToHide = _leafChilds.Except(_visibleChilds);
         foreach (var item in _itemsToHide)
         {
           // Hidden, not Collapsed, so the grid keeps its layout.
@@ -734,7 +734,7 @@ namespace ZalteNo
 
       if (_settings?.System?.FactoryMode == true)
       {
-        var v = (int)volumeSilder.Value;
+        var v = (int)volumeSlider.Value;
 
         cmds.Write(s_cmdSetVolume, 0, s_cmdSetVolume.Length);
         cmds.WriteByte((byte)1);
@@ -784,7 +784,7 @@ namespace ZalteNo
       }
       else
       {
-        cmds.Write(s_cmdSwitchCouldProtocol, 0, s_cmdSwitchCouldProtocol.Length);
+        cmds.Write(s_cmdSwitchCloudProtocol, 0, s_cmdSwitchCloudProtocol.Length);
         if (privateCloudButton.IsChecked == true)
         {
           cmds.WriteByte((byte)(1));
@@ -888,7 +888,6 @@ namespace ZalteNo
     private void SetQrScanMode(Boolean enabled)
     {
       // Turning scan mode on disables everything except the scan checkbox and status labels.
-      var matchElement = !enabled;
       UIElement[] alwaysEnabledElements = new UIElement[]
       {
         qrScanModeLabel,
@@ -916,7 +915,7 @@ namespace ZalteNo
           continue;
         }
 
-        elem.IsEnabled = matchElement;
+        elem.IsEnabled = !enabled;
       }
     }
 
