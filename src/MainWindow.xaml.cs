@@ -563,8 +563,7 @@ namespace ZalteNo
       try
       {
         Marshal.Copy(data, 0, _bufferPtr, data.Length);
-        bool _result = JsPrinterDll.WriteUsb(_usbWriteHandle, _bufferPtr, (UInt32)data.Length, ref _writeBytes);
-        if (_result)
+        if (JsPrinterDll.WriteUsb(_usbWriteHandle, _bufferPtr, (UInt32)data.Length, ref _writeBytes))
         {
           statusLabel.Content = String.Format(Translator.gettext.GetString("Sended {0} Bytes (SN:{1}) @ {2}"), _writeBytes, deviceIdTextBox.Text, DateTime.Now.ToString());
         }
@@ -588,7 +587,7 @@ namespace ZalteNo
         return null;
       }
 
-      var data = new byte[(int)size];
+      var data = new byte[size];
       UInt32 _readBytes = 0;
       JsPrinterDll.ReadUsb(_usbReadHandle, data, (UInt32)data.Length, ref _readBytes);
 
@@ -622,10 +621,7 @@ namespace ZalteNo
 
     private UInt32 queryOptionsFromDevice()
     {
-      var ms = new MemoryStream();
-
-      ms.Write(s_cmdGetOptions, 0, s_cmdGetOptions.Length);
-      PrinterWrite(ms.ToArray());
+      PrinterWrite(s_cmdGetOptions);
 
       // The device gets a fixed 100 ms to prepare its reply before the read; ReadUsb's result and
       // byte count are ignored, so a short reply still returns four bytes, zero-filled.
@@ -637,8 +633,7 @@ namespace ZalteNo
       }
 
       // The four bytes are read little-endian: 0x01, 0x00, 0x00, 0x80 gives 0x80000001.
-      var options = (UInt32)(data[0] | (data[1] << 8) | (data[2] << 16) | (data[3] << 24));
-      return options;
+      return (UInt32)(data[0] | (data[1] << 8) | (data[2] << 16) | (data[3] << 24));
     }
 
     private Boolean SendConfigsToPrinter()
@@ -649,8 +644,7 @@ namespace ZalteNo
         return false;
       }
 
-      var _pidValidationRule = new PIDValidationRule();
-      var _pidValidationResult = _pidValidationRule.Validate(deviceIdTextBox.Text, System.Globalization.CultureInfo.CurrentCulture);
+      var _pidValidationResult = new PIDValidationRule().Validate(deviceIdTextBox.Text, System.Globalization.CultureInfo.CurrentCulture);
       if (!_pidValidationResult.IsValid)
       {
         MessageBox.Show(_pidValidationResult.ErrorContent.ToString(), Translator.gettext.GetString("Data Error"), MessageBoxButton.OK, MessageBoxImage.Error);
@@ -694,7 +688,7 @@ namespace ZalteNo
         cmds.Write(s_cmdSetInterfaces, 0, s_cmdSetInterfaces.Length);
         // The interface setting is one byte holding the index from InterfacesMaskToValue, not the
         // raw mask.
-        cmds.WriteByte((byte)1);
+        cmds.WriteByte(1);
         cmds.WriteByte((byte)InterfacesMaskToValue(GetInterfacesMask()));
       }
 
@@ -703,7 +697,7 @@ namespace ZalteNo
         if (IsSelectedT271UModel())
         {
           cmds.Write(s_cmdSetVersion, 0, s_cmdSetVersion.Length);
-          cmds.WriteByte((byte)1);
+          cmds.WriteByte(1);
           cmds.WriteByte(GetT271UVersion());
         }
       }
@@ -716,7 +710,7 @@ namespace ZalteNo
         // The length is one byte, so the ID plus its terminator must stay under 256 bytes.
         cmds.WriteByte((byte)(did.Length + 1)); // Includes trailing zero
         cmds.Write(did, 0, did.Length);
-        cmds.WriteByte((byte)0);
+        cmds.WriteByte(0);
       }
 
       {
@@ -734,11 +728,9 @@ namespace ZalteNo
 
       if (_settings?.System?.FactoryMode == true)
       {
-        var v = (int)volumeSlider.Value;
-
         cmds.Write(s_cmdSetVolume, 0, s_cmdSetVolume.Length);
-        cmds.WriteByte((byte)1);
-        cmds.WriteByte((byte)v);
+        cmds.WriteByte(1);
+        cmds.WriteByte((byte)volumeSlider.Value);
       }
 
       if (_settings?.System?.FactoryMode == true)
@@ -776,7 +768,7 @@ namespace ZalteNo
         options = GetPrinterOptions();
         cmds.Write(s_cmdSetOptions, 0, s_cmdSetOptions.Length);
         // Four-byte length, then the options little-endian.
-        cmds.WriteByte((byte)(4));
+        cmds.WriteByte(4);
         cmds.WriteByte((byte)((options >> 0) & 0xFF));
         cmds.WriteByte((byte)((options >> 8) & 0xFF));
         cmds.WriteByte((byte)((options >> 16) & 0xFF));
@@ -787,11 +779,11 @@ namespace ZalteNo
         cmds.Write(s_cmdSwitchCloudProtocol, 0, s_cmdSwitchCloudProtocol.Length);
         if (privateCloudButton.IsChecked == true)
         {
-          cmds.WriteByte((byte)(1));
+          cmds.WriteByte(1);
         }
         else
         {
-          cmds.WriteByte((byte)(0));
+          cmds.WriteByte(0);
         }
       }
 
@@ -800,7 +792,7 @@ namespace ZalteNo
 
       cmds = new MemoryStream();
       cmds.Write(s_cmdSync, 0, s_cmdSync.Length);
-      cmds.WriteByte((byte)(0));
+      cmds.WriteByte(0);
       PrinterWrite(cmds.ToArray());
 
       // Restarted so the done message prints 8 s after the latest sync.
